@@ -207,8 +207,7 @@ namespace TCISupportCOMServer
                 // BitConverter writes the length in machine byte order, the same order
                 // BinaryReader.ReadInt32 expects on little-endian hosts.
                 writer.Write(BitConverter.GetBytes(data.Length), 0, 4);
-                // The invoke id must parse as a GUID; Abort queues a null id, so Guid construction
-                // throws here.
+                // The invoke id must parse as a GUID; an abort carries the empty GUID.
                 var invokeId = new Guid(ipc.InvokeID);
                 writer.Write(invokeId.ToByteArray(), 0, GUID_LENGTH);
                 writer.Write(data, 0, data.Length);
@@ -226,7 +225,7 @@ namespace TCISupportCOMServer
 
         internal void Abort(string fieldbusFrame)
         {
-            HandleRequest(null, fieldbusFrame, IpcExchangeType.Abort);
+            HandleRequest(Guid.Empty.ToString(), fieldbusFrame, IpcExchangeType.Abort);
         }
 
         internal void TransactionRequest(string invokeId, string fieldbusFrame)
