@@ -55,13 +55,14 @@ namespace TciServer
                         byte type = reader.ReadByte();
                         int length = reader.ReadInt32();
                         Guid invokeId = new Guid(reader.ReadBytes(16));
-                        byte[] frame = reader.ReadBytes(length);
-                        if (frame.Length < length) throw new EndOfStreamException();
-                        Print("received", type, invokeId, Encoding.UTF8.GetString(frame));
+                        byte[] data = reader.ReadBytes(length);
+                        if (data.Length < length) throw new EndOfStreamException();
+                        string frame = Encoding.UTF8.GetString(data);
+                        Print("received", type, invokeId, frame);
                         // Connection, Disconnection and Transaction are answered with their own frame.
                         if (type >= 1 && type <= 3)
                         {
-                            lock (_clients) Send(stream, type, invokeId, Encoding.UTF8.GetString(frame));
+                            lock (_clients) Send(stream, type, invokeId, frame);
                         }
                     }
                 }
