@@ -36,17 +36,17 @@ namespace TCISupportCOMServer
         public bool ConnectRequest(IFdtCommunicationEvents callBack, string invokeId, string protocolId, string fieldbusFrame)
         {
             _callBack = callBack;
-            // The TCP client and its background loop are created once, on the first connect; later
-            // calls reuse them and only replace the callback.
-            if (_ipcClient == null)
-            {
-                _ipcClient = new InterProcessCommunicationClient();
-                // The loop runs on a pool thread and gets this instance so incoming messages can
-                // be routed back through HandleMessage.
-                ThreadPool.QueueUserWorkItem(_ipcClient.RunTcpClient, this);
-            }
             try
             {
+                // The TCP client and its background loop are created on the first connect and
+                // again once the loop has ended; other calls reuse them and only replace the callback.
+                if (_ipcClient == null)
+                {
+                    _ipcClient = new InterProcessCommunicationClient();
+                    // The loop runs on a pool thread and gets this instance so incoming messages can
+                    // be routed back through HandleMessage.
+                    ThreadPool.QueueUserWorkItem(_ipcClient.RunTcpClient, this);
+                }
                 // The request is only queued here, so true means queued, not sent; the response
                 // arrives later through the callback.
                 _ipcClient.ConnectRequest(invokeId, fieldbusFrame);
@@ -140,6 +140,11 @@ namespace TCISupportCOMServer
         /// </summary>
         internal void HandleMessage(IpcExchangeContainer ipc)
         {
+            // After a disconnect there is no callback, and a late message is dropped.
+            if (_callBack == null)
+            {
+                return;
+            }
             switch (ipc.ExchangeType)
             {
                 case IpcExchangeType.Connection:
@@ -153,8 +158,6 @@ namespace TCISupportCOMServer
                     break;
                 case IpcExchangeType.Disconnection:
                     _callBack.OnDisconnectResponse(ipc.InvokeID, ipc.FieldbusFrame);
-                    // After a disconnect any further response reaches a null callback and throws,
-                    // which ends the TCP loop.
                     _callBack = null; // no pending opertations (the session is closed)
                     break;
                 case IpcExchangeType.Unknown:
@@ -163,6 +166,14 @@ namespace TCISupportCOMServer
                     break;
             }
 
+        }
+
+        /// <summary>
+        /// Runs on the TCP loop thread when the loop has ended.
+        /// </summary>
+        internal void HandleConnectionClosed()
+        {
+            _ipcClient = null;
         }
     }
 }

@@ -54,8 +54,8 @@ namespace TCISupportCOMServer
             string value = temp.ToString().Trim();
             if (value != "0")
             {
-                // A non-numeric value throws here, inside the first ConnectRequest, before the
-                // loop is started.
+                // A non-numeric value throws here, so the first ConnectRequest returns false and
+                // no loop is started.
                 _portNumber = System.Convert.ToInt32(value);
             }
         }
@@ -69,9 +69,6 @@ namespace TCISupportCOMServer
                 {
                     using (NetworkStream stream = client.GetStream())
                     {
-                        // A 10 ms read timeout makes an idle read fail fast with IOException, so
-                        // the loop can return to sending.
-                        stream.ReadTimeout = 10; 
                         using (BinaryWriter writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
                         {
                             using (BinaryReader reader = new BinaryReader(stream, System.Text.Encoding.UTF8, true))
@@ -95,6 +92,9 @@ namespace TCISupportCOMServer
 
                                     try
                                     {
+                                        // A 10 ms read timeout makes an idle read fail fast with IOException, so
+                                        // the loop can return to sending.
+                                        stream.ReadTimeout = 10; 
                                         IpcExchangeContainer ipc = ReadMessage(reader);
                                         // Messages with an empty frame are read and dropped
                                         // without reaching the callback.
@@ -120,8 +120,6 @@ namespace TCISupportCOMServer
             }
             catch (Exception)
             {
-                // On failure the connection is not reopened; _ipcClient stays set, so later
-                // requests queue with nothing sending them.
                 if (_debugLog)
                 {
                     try
@@ -136,6 +134,8 @@ namespace TCISupportCOMServer
                     }
                 }
             }
+            // The loop has ended: later requests return false and the next connect opens a new one.
+            comServer.HandleConnectionClosed();
         }
 
         static void LogToFile(IpcExchangeContainer ipc)
@@ -159,6 +159,8 @@ namespace TCISupportCOMServer
             // Wire layout: version byte, type byte, Int32 length, 16 GUID bytes, then the UTF-8
             // payload.
             ipc.ProtocolVersion = reader.ReadByte();
+            // Once a message has begun, its rest is awaited without the idle timeout.
+            reader.BaseStream.ReadTimeout = Timeout.Infinite;
             if (ipc.ProtocolVersion == IPC_PROTOCOL_VERSION_1)
             {
                 ipc.ExchangeType = (IpcExchangeType)reader.ReadByte();

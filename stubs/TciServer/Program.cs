@@ -74,7 +74,7 @@ namespace TciServer
             }
         }
 
-        // The whole message goes out in one write: the client drops a message split across reads.
+        // The whole message goes out in one write.
         private static void Send(NetworkStream stream, byte type, Guid invokeId, string frame)
         {
             byte[] data = Encoding.UTF8.GetBytes(frame);

@@ -175,6 +175,21 @@ namespace TCISupportCOMServer.Tests
         }
 
         [Fact]
+        public void ServerAbortAfterDisconnectIsDroppedAndKeepsTheLink()
+        {
+            Connect();
+            Assert.True(_server.DisconnectRequest(Guid.NewGuid().ToString(), "bye"));
+            _recorder.WaitFor(2);
+            _tciServer.Send("abort after disconnect");
+            _tciServer.WaitForLine("sent Abort " + Guid.Empty + " after disconnect");
+            Thread.Sleep(300);
+
+            string id = Guid.NewGuid().ToString();
+            Assert.True(_server.TransactionRequest(id, "still linked"));
+            _tciServer.WaitForLine("received Transaction " + id + " still linked");
+        }
+
+        [Fact]
         public void RequestsWithoutConnectionFailAndEmptyFramesAreDropped()
         {
             Assert.False(_server.TransactionRequest(Guid.NewGuid().ToString(), "too early"));
@@ -197,7 +212,15 @@ namespace TCISupportCOMServer.Tests
             try
             {
                 TciServerFixture.WriteIni("abc");
-                Assert.Throws<FormatException>(() => _server.ConnectRequest(_recorder, Guid.NewGuid().ToString(), "", "x"));
+                Assert.False(_server.ConnectRequest(_recorder, Guid.NewGuid().ToString(), "", "x"));
+                // Nothing listens there: the loop ends, and requests fail until the next connect.
+                TciServerFixture.WriteIni((TciServerFixture.Port + 1).ToString());
+                Assert.True(_server.ConnectRequest(_recorder, Guid.NewGuid().ToString(), "", "x"));
+                for (int i = 0; i < 100 && _server.TransactionRequest(Guid.NewGuid().ToString(), "lost"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.False(_server.TransactionRequest(Guid.NewGuid().ToString(), "lost"));
             }
             finally
             {
