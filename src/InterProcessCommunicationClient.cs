@@ -59,9 +59,9 @@ namespace TCISupportCOMServer
                 _portNumber = System.Convert.ToInt32(value);
             }
         }
-        internal void RunTcpClient(object waitCallback)
+        internal void RunTcpClient(object state)
         {
-            ComServer comServer = (ComServer)waitCallback;
+            ComServer comServer = (ComServer)state;
             
             try
             {
