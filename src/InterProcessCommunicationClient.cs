@@ -189,7 +189,7 @@ namespace TCISupportCOMServer
                     }
                     received += count;
                 }
-                ipc.FieldbusFrame = ASCIIEncoding.UTF8.GetString(_buffer, 0, received);
+                ipc.FieldbusFrame = Encoding.UTF8.GetString(_buffer, 0, received);
             }
             else
             {
@@ -200,7 +200,7 @@ namespace TCISupportCOMServer
 
         private void SendMessage(BinaryWriter writer, IpcExchangeContainer ipc)
         {
-            byte[] data = ASCIIEncoding.UTF8.GetBytes(ipc.FieldbusFrame);
+            byte[] data = Encoding.UTF8.GetBytes(ipc.FieldbusFrame);
 
             writer.Write(ipc.ProtocolVersion);
             if (ipc.ProtocolVersion == IPC_PROTOCOL_VERSION_1)
